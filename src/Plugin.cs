@@ -86,7 +86,7 @@ public class Plugin : BaseUnityPlugin
                 new AcceptableValueRange<int>(1024, 65536)));
         _harmony = new Harmony(PluginGuid);
         // Only the attributes on the nested Patches class are applied.
-        _harmony.PatchAll(typeof(Patches));
+        _harmony.CreateClassProcessor(typeof(Patches)).Patch();
     }
 
     private void Update()
@@ -119,7 +119,7 @@ public class Plugin : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(PluginGuid);
     }
 
     private static class Patches

@@ -12,18 +12,6 @@ using UnityEngine;
 
 namespace MELVINEX.SharedMap;
 
-/// <summary>
-/// Stored as a byte on the wire, so the member order is the value sent; reordering changes the
-/// protocol.
-/// </summary>
-internal enum PinOpKind : byte
-{
-    Add,
-    Remove,
-    SetChecked,
-    ForceRemove,
-}
-
 internal sealed class PinOp
 {
     public PinOpKind Kind;
@@ -126,6 +114,10 @@ internal static class Protocol
     /// 2048 × 2048 pixels at 32 bits per word is 131072 words.
     /// </summary>
     public const int Words = Pixels / 32;
+    /// <summary>
+    /// Byte length of the explored bitset in the server's save file: 131072 words of 4 bytes.
+    /// </summary>
+    public const int ExploredBytes = Words * 4;
     public const int BandRows = 64;
     /// <summary>
     /// 2048 rows in bands of 64 makes 32 bands.

@@ -66,7 +66,7 @@ internal sealed class SharedMapServer
     /// Bitset of explored pixels; bits are only ever set, except when a failed load clears the
     /// whole array.
     /// </summary>
-    private readonly int[]              _explored = new int[Protocol.WordCount];
+    private readonly int[]              _explored = new int[Protocol.Words];
     /// <summary>
     /// Stored pins always carry Kind Upsert and an owner name; a Check changes the stored object in
     /// place.
@@ -405,7 +405,7 @@ internal sealed class SharedMapServer
             }
             else if (peer.PinOps.Count > 0)
             {
-                Send(peer.Uid, Protocol.ServerPins, Protocol.EncodePinOps(Protocol.Take(peer.PinOps, Protocol.MaxPinsPerMessage)));
+                Send(peer.Uid, Protocol.ServerPins, Protocol.EncodePinOps(Protocol.Take(peer.PinOps, Protocol.MaxPinOpsPerMessage)));
             }
             else if (peer.Explored.Count > 0)
             {
