@@ -59,7 +59,9 @@ public class Minimap : MonoBehaviour
     private Texture2D m_fogTexture = new(TextureSize, TextureSize);
     private List<PinData> m_pins = new();
     private PinData m_namePin;
+#pragma warning disable CS0414 // read by the mod, by name
     private bool m_hasGenerated;
+#pragma warning restore CS0414
     private float m_sharedMapDataFade = 1f;
     private Material m_mapSmallShader = new();
     private Material m_mapLargeShader = new();
@@ -186,7 +188,7 @@ public class Minimap : MonoBehaviour
         }
     }
 
-    /// <summary>The player's right-click: removes the closest pin within radius, and tells whether there was one.</summary>
+    /// <summary>The player's right-click: removes the closest pin within radius through RemovePin(pin), and tells whether it went.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemovePin(Vector3 pos, float radius)
     {
@@ -196,7 +198,7 @@ public class Minimap : MonoBehaviour
             return false;
         }
         RemovePin(pin);
-        return true;
+        return !m_pins.Contains(pin);
     }
 
     private PinData GetClosestPin(Vector3 pos, float radius)

@@ -127,7 +127,8 @@ public static class Runner
         Time.time = (float)Clock.Elapsed.TotalSeconds;
         ZInput.Pressed.UnionWith(NextFrameKeys);
         NextFrameKeys.Clear();
-        while (!_quit && Time.time >= _waitUntil && Commands.TryDequeue(out string command))
+        // While a pin's name popup is open the player is typing, so the next command waits for Enter.
+        while (!_quit && Time.time >= _waitUntil && Minimap.instance?.IsNaming != true && Commands.TryDequeue(out string command))
         {
             try
             {
@@ -200,7 +201,7 @@ public static class Runner
                 break;
             case "explored":
                 Color fog = map.FogAt(At(words));
-                Console.WriteLine($"explored {words[1]} {words[2]}: {map.IsExplored(At(words))} red {fog.r} green {fog.g}");
+                Console.WriteLine($"explored {words[1]} {words[2]}: {map.IsExplored(At(words))} red {fog.r} green {fog.g} fade {map.SharedFade}");
                 break;
             case "toggle":
                 string label = string.Join(' ', words.Skip(1));
@@ -225,7 +226,7 @@ public static class Runner
                 map.LeftClick(At(words));
                 break;
             case "remove":
-                Console.WriteLine(map.RemovePin(At(words), map.m_removeRadius) ? "removed" : "no pin there");
+                Console.WriteLine(map.RemovePin(At(words), map.m_removeRadius) ? "removed" : "not removed");
                 break;
             case "pins":
                 foreach (Minimap.PinData pin in map.Pins)

@@ -1,0 +1,164 @@
+/*
+ * Starts the stand-in game as the README does, in a game folder of its own with the mod in
+ * BepInEx/plugins, and talks to it through its standard input and output.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+internal sealed class GameProcess : IDisposable
+{
+    private readonly Process _process;
+    private readonly List<string> _lines = new();
+    private int _cursor;
+
+    public GameProcess(string dir, string args)
+    {
+        Dir = dir;
+        ProcessStartInfo start = new("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Game.dll")}\" --dir \"{dir}\" {args}")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+        };
+        _process = new Process { StartInfo = start };
+        _process.OutputDataReceived += (_, e) => { lock (_lines) { if (e.Data != null) _lines.Add(e.Data); } };
+        _process.ErrorDataReceived += (_, e) => { lock (_lines) { if (e.Data != null) _lines.Add(e.Data); } };
+        _process.Start();
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+    }
+
+    public string Dir { get; }
+
+    public string Config => Path.Combine(Dir, "BepInEx", "config", "melvinex.sharedmap.cfg");
+
+    /// <summary>A new game folder with the mod in BepInEx/plugins (or without it).</summary>
+    public static string NewDir(bool withMod = true)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "sharedmap-" + Guid.NewGuid().ToString("N")[..10]);
+        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "plugins"));
+        if (withMod)
+        {
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "MELVINEX.SharedMap.dll"), Path.Combine(dir, "BepInEx", "plugins", "MELVINEX.SharedMap.dll"));
+        }
+        return dir;
+    }
+
+    public static int FreePort()
+    {
+        TcpListener listener = new(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>A dedicated server that listens.</summary>
+    public static GameProcess Server(int port, string dir = null)
+    {
+        GameProcess server = new(dir ?? NewDir(), $"--dedicated --world Midgard --port {port}");
+        server.WaitFor("Hosting world");
+        return server;
+    }
+
+    /// <summary>A player who has finished the sync.</summary>
+    public static GameProcess Client(int port, string name, string id)
+    {
+        GameProcess client = new(NewDir(), $"--connect 127.0.0.1:{port} --name {name} --id {id}");
+        client.WaitFor("Shared map sync complete");
+        return client;
+    }
+
+    public void Send(string command) => _process.StandardInput.WriteLine(command);
+
+    /// <summary>The next line after the last one found that contains text.</summary>
+    public string WaitFor(string text, double seconds = 20)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        while (clock.Elapsed.TotalSeconds < seconds)
+        {
+            lock (_lines)
+            {
+                int found = _lines.FindIndex(_cursor, l => l.Contains(text));
+                if (found >= 0)
+                {
+                    _cursor = found + 1;
+                    return _lines[found];
+                }
+            }
+            Thread.Sleep(50);
+        }
+        Assert.Fail($"no line with \"{text}\" within {seconds} s; output:\n{Output}");
+        return null;
+    }
+
+    public string Output
+    {
+        get { lock (_lines) { return string.Join("\n", _lines); } }
+    }
+
+    /// <summary>Sends the command and returns its answer, the next line that starts with prefix.</summary>
+    public string Ask(string command, string prefix)
+    {
+        Send(command);
+        return WaitFor(prefix);
+    }
+
+    /// <summary>Asks again until the answer holds want, or fails.</summary>
+    public string AskUntil(string command, string prefix, string want, double seconds = 15)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        string answer = Ask(command, prefix);
+        while (!answer.Contains(want) && clock.Elapsed.TotalSeconds < seconds)
+        {
+            Thread.Sleep(250);
+            answer = Ask(command, prefix);
+        }
+        Assert.Contains(want, answer);
+        return answer;
+    }
+
+    /// <summary>The map's pins, one line each.</summary>
+    public List<string> Pins()
+    {
+        Send("pins");
+        WaitFor("pin(s)");
+        lock (_lines)
+        {
+            return _lines.Take(_cursor - 1).Reverse().TakeWhile(l => l.StartsWith("pin (")).Reverse().ToList();
+        }
+    }
+
+    /// <summary>Asks for the pins again until one holds want, or fails.</summary>
+    public List<string> PinsUntil(Func<List<string>, bool> done, double seconds = 15)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        List<string> pins = Pins();
+        while (!done(pins) && clock.Elapsed.TotalSeconds < seconds)
+        {
+            Thread.Sleep(250);
+            pins = Pins();
+        }
+        Assert.True(done(pins), string.Join("\n", pins));
+        return pins;
+    }
+
+    public void Quit()
+    {
+        if (!_process.HasExited)
+        {
+            Send("quit");
+        }
+        if (!_process.WaitForExit(15000))
+        {
+            _process.Kill(true);
+        }
+    }
+
+    public void Dispose() => Quit();
+}
