@@ -339,14 +339,19 @@ public class World
     public long m_uid;
     public FileSource m_fileSource = FileSource.Local;
 
-    /// <summary>A world keeps its uid in NAME.fwl, made on its first start.</summary>
+    /// <summary>
+    /// A world keeps its uid in NAME.fwl, made on its first start; a second line "Cloud" marks a
+    /// world saved in the cloud.
+    /// </summary>
     public static World Load(string name)
     {
         World world = new() { m_name = name };
         string meta = Path.ChangeExtension(world.GetDBPath(), ".fwl");
         if (File.Exists(meta))
         {
-            world.m_uid = long.Parse(File.ReadAllText(meta));
+            string[] lines = File.ReadAllLines(meta);
+            world.m_uid = long.Parse(lines[0]);
+            world.m_fileSource = lines.Length > 1 ? Enum.Parse<FileSource>(lines[1]) : FileSource.Local;
             return world;
         }
         world.m_uid = Random.Shared.NextInt64(1, long.MaxValue);

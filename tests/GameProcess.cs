@@ -37,11 +37,16 @@ internal sealed class GameProcess : IDisposable
 
     public string Config => Path.Combine(Dir, "BepInEx", "config", "melvinex.sharedmap.cfg");
 
-    /// <summary>A new game folder with the mod in BepInEx/plugins (or without it).</summary>
-    public static string NewDir(bool withMod = true)
+    /// <summary>A new game folder with the mod in BepInEx/plugins (or without it), and the settings file's text if given.</summary>
+    public static string NewDir(bool withMod = true, string settings = null)
     {
         string dir = Path.Combine(Path.GetTempPath(), "sharedmap-" + Guid.NewGuid().ToString("N")[..10]);
         Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "plugins"));
+        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+        if (settings != null)
+        {
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "melvinex.sharedmap.cfg"), settings);
+        }
         if (withMod)
         {
             File.Copy(Path.Combine(AppContext.BaseDirectory, "MELVINEX.SharedMap.dll"), Path.Combine(dir, "BepInEx", "plugins", "MELVINEX.SharedMap.dll"));

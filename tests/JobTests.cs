@@ -215,10 +215,7 @@ public class JobTests
     public void ForcesThePublicPosition()
     {
         int port = GameProcess.FreePort();
-        string dir = GameProcess.NewDir();
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, "BepInEx", "config", "x")));
-        File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "melvinex.sharedmap.cfg"), "[General]\nForcePublicPosition = true\n");
-        using GameProcess server = GameProcess.Server(port, dir);
+        using GameProcess server = GameProcess.Server(port, GameProcess.NewDir(settings: "[General]\nForcePublicPosition = true\n"));
         using GameProcess a = GameProcess.Client(port, "A", "111");
         using GameProcess vanilla = new(GameProcess.NewDir(withMod: false), $"--connect 127.0.0.1:{port} --name V --id 999");
         server.WaitFor("Connected: V");
