@@ -167,3 +167,24 @@ internal sealed class GameProcess : IDisposable
 
     public void Dispose() => Quit();
 }
+
+/// <summary>A dedicated server with players A (id 111) and B (id 222) who have finished the sync.</summary>
+internal sealed class Session : IDisposable
+{
+    public readonly int Port = GameProcess.FreePort();
+    public readonly GameProcess Server, A, B;
+
+    public Session(string dir = null)
+    {
+        Server = GameProcess.Server(Port, dir);
+        A = GameProcess.Client(Port, "A", "111");
+        B = GameProcess.Client(Port, "B", "222");
+    }
+
+    public void Dispose()
+    {
+        B.Dispose();
+        A.Dispose();
+        Server.Dispose();
+    }
+}

@@ -45,10 +45,8 @@ public class JobTests
     [Fact]
     public void JoinsAndSyncs()
     {
-        int port = GameProcess.FreePort();
-        using GameProcess server = GameProcess.Server(port);
-        using GameProcess a = GameProcess.Client(port, "A", "111");
-        using GameProcess b = GameProcess.Client(port, "B", "222");
+        using Session session = new();
+        (GameProcess server, GameProcess a, GameProcess b) = (session.Server, session.A, session.B);
         Assert.Contains("Server shares exploration: True, markers: True", a.Output);
         server.Send("players");
         server.WaitFor("player A id 111");
@@ -69,24 +67,20 @@ public class JobTests
     [Fact]
     public void SharesExploration()
     {
-        int port = GameProcess.FreePort();
-        using GameProcess server = GameProcess.Server(port);
-        using GameProcess a = GameProcess.Client(port, "A", "111");
-        using GameProcess b = GameProcess.Client(port, "B", "222");
+        using Session session = new();
+        (GameProcess server, GameProcess a, GameProcess b) = (session.Server, session.A, session.B);
         a.Send("explore 0 0 100");
         b.AskUntil("explored 0 0", "explored 0 0:", "True red 1 green 0");
         Assert.Contains("False", b.Ask("explored 0 130", "explored 0 130:"));
-        using GameProcess c = GameProcess.Client(port, "C", "333");
+        using GameProcess c = GameProcess.Client(session.Port, "C", "333");
         Assert.Contains("True red 1 green 0", c.Ask("explored 90 0", "explored 90 0:"));
     }
 
     [Fact]
     public void ShowsAndHidesTheSharedLayer()
     {
-        int port = GameProcess.FreePort();
-        using GameProcess server = GameProcess.Server(port);
-        using GameProcess a = GameProcess.Client(port, "A", "111");
-        using GameProcess b = GameProcess.Client(port, "B", "222");
+        using Session session = new();
+        (GameProcess server, GameProcess a, GameProcess b) = (session.Server, session.A, session.B);
         a.Send("explore 0 0 100");
         a.Send("pin 10 10 2 Iron");
         b.AskUntil("explored 0 0", "explored 0 0:", "True red 1 green 0 fade 1");
@@ -111,10 +105,8 @@ public class JobTests
     [Fact]
     public void PublishesMarkers()
     {
-        int port = GameProcess.FreePort();
-        using GameProcess server = GameProcess.Server(port);
-        using GameProcess a = GameProcess.Client(port, "A", "111");
-        using GameProcess b = GameProcess.Client(port, "B", "222");
+        using Session session = new();
+        (GameProcess server, GameProcess a, GameProcess b) = (session.Server, session.A, session.B);
         a.Send("pin 10 10 2 Iron");
         a.Send("hold LeftControl");
         a.Send("pin 50 50 1 Secret");
@@ -135,10 +127,8 @@ public class JobTests
     [Fact]
     public void RefusesDuplicateMarkers()
     {
-        int port = GameProcess.FreePort();
-        using GameProcess server = GameProcess.Server(port);
-        using GameProcess a = GameProcess.Client(port, "A", "111");
-        using GameProcess b = GameProcess.Client(port, "B", "222");
+        using Session session = new();
+        (GameProcess server, GameProcess a, GameProcess b) = (session.Server, session.A, session.B);
         a.Send("pin 10 10 2 Iron");
         b.PinsUntil(pins => pins.Any(p => p.Contains("Iron")));
         b.Send("pin 14 13 2 iron");
@@ -150,10 +140,8 @@ public class JobTests
     [Fact]
     public void CrossesOutMarkersForEveryone()
     {
-        int port = GameProcess.FreePort();
-        using GameProcess server = GameProcess.Server(port);
-        using GameProcess a = GameProcess.Client(port, "A", "111");
-        using GameProcess b = GameProcess.Client(port, "B", "222");
+        using Session session = new();
+        (GameProcess server, GameProcess a, GameProcess b) = (session.Server, session.A, session.B);
         a.Send("pin 10 10 2 Iron");
         b.PinsUntil(pins => pins.Any(p => p.Contains("Iron\" checked False")));
         b.Send("click 11 10");
@@ -163,13 +151,11 @@ public class JobTests
     [Fact]
     public void LetsOnlyOwnersAndAdminsDeleteMarkers()
     {
-        int port = GameProcess.FreePort();
         string dir = GameProcess.NewDir();
         File.WriteAllText(Path.Combine(dir, "adminlist.txt"), "333\n");
-        using GameProcess server = GameProcess.Server(port, dir);
-        using GameProcess a = GameProcess.Client(port, "A", "111");
-        using GameProcess b = GameProcess.Client(port, "B", "222");
-        using GameProcess c = GameProcess.Client(port, "C", "333");
+        using Session session = new(dir);
+        (GameProcess server, GameProcess a, GameProcess b) = (session.Server, session.A, session.B);
+        using GameProcess c = GameProcess.Client(session.Port, "C", "333");
         a.Send("pin 10 10 2 Iron");
         a.Send("pin -40 -40 1 Cave");
         c.PinsUntil(pins => pins.Any(p => p.Contains("Cave")));
@@ -188,10 +174,8 @@ public class JobTests
     [Fact]
     public void KeepsPublicMarkersOutOfOwnSaves()
     {
-        int port = GameProcess.FreePort();
-        using GameProcess server = GameProcess.Server(port);
-        using GameProcess a = GameProcess.Client(port, "A", "111");
-        using GameProcess b = GameProcess.Client(port, "B", "222");
+        using Session session = new();
+        (GameProcess server, GameProcess a, GameProcess b) = (session.Server, session.A, session.B);
         a.Send("pin 10 10 2 Iron");
         a.Send("explore 0 0 100");
         b.Send("hold LeftControl");
