@@ -39,7 +39,6 @@ public class MessageHud
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2,
     }
 }
@@ -71,7 +70,6 @@ public class Heightmap
     public enum Biome
     {
         None = 0,
-        Meadows = 1,
     }
 }
 

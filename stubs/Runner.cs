@@ -66,7 +66,7 @@ public static class Runner
     }
 
     /// <summary>Loads the plugins, then starts the game the options ask for.</summary>
-    public static void Start(string dir, IReadOnlyDictionary<string, string> options)
+    private static void Start(string dir, IReadOnlyDictionary<string, string> options)
     {
         dir = Path.GetFullPath(dir);
         string name = options.GetValueOrDefault("--name") ?? "Player";
@@ -102,7 +102,7 @@ public static class Runner
     /// As BepInEx does: every public class in the folder's DLLs that derives from BaseUnityPlugin
     /// and has [BepInPlugin] is added to a GameObject of its own.
     /// </summary>
-    public static void LoadPlugins(string folder)
+    private static void LoadPlugins(string folder)
     {
         if (!Directory.Exists(folder))
         {
@@ -122,7 +122,7 @@ public static class Runner
     }
 
     /// <summary>One frame: the commands that are due, the network, every MonoBehaviour's Update, then the send queues.</summary>
-    public static void Frame()
+    private static void Frame()
     {
         Time.time = (float)Clock.Elapsed.TotalSeconds;
         ZInput.Pressed.UnionWith(NextFrameKeys);
@@ -149,7 +149,7 @@ public static class Runner
     }
 
     /// <summary>The game quits: ZNet goes first, then every MonoBehaviour's OnDestroy.</summary>
-    public static void Quit()
+    private static void Quit()
     {
         _quit = true;
         ZNet.instance?.OnDestroy();
@@ -160,8 +160,6 @@ public static class Runner
         MonoBehaviour.Alive.Clear();
         (Minimap.instance, Player.m_localPlayer, Game.instance, ZNet.World) = (null, null, null, null);
     }
-
-    public static void Enqueue(string command) => Commands.Enqueue(command);
 
     private static void Execute(string[] words)
     {

@@ -29,8 +29,6 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct Color
@@ -198,7 +196,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         /// <summary>Calls the component's own method of that name, private ones too, if it has one.</summary>
         public void SendMessage(string method)
@@ -279,11 +276,7 @@ namespace UnityEngine
         public Rect rect = new(0f, 0f, 200f, 30f);
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         /// <summary>Every MonoBehaviour added so far, in the order the runner updates them.</summary>
         internal static readonly List<MonoBehaviour> Alive = new();

@@ -10,8 +10,6 @@ using UnityEngine.Events;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
     public delegate void UnityAction<T0>(T0 arg0);
 
     public abstract class UnityEventBase
@@ -51,17 +49,6 @@ namespace UnityEngine.Events
 
     public class UnityEvent : UnityEventBase
     {
-        public void AddListener(UnityAction call) => AddRuntime(call);
-
-        public void AddPersistentListener(string methodName, UnityAction call) => AddPersistent(methodName, call);
-
-        public void Invoke()
-        {
-            foreach (Delegate call in Calls())
-            {
-                ((UnityAction)call)();
-            }
-        }
     }
 
     public class UnityEvent<T0> : UnityEventBase
