@@ -117,13 +117,7 @@ internal sealed class GameProcess : IDisposable
     /// <summary>Asks again until the answer holds want, or fails.</summary>
     public string AskUntil(string command, string prefix, string want, double seconds = 15)
     {
-        Stopwatch clock = Stopwatch.StartNew();
-        string answer = Ask(command, prefix);
-        while (!answer.Contains(want) && clock.Elapsed.TotalSeconds < seconds)
-        {
-            Thread.Sleep(250);
-            answer = Ask(command, prefix);
-        }
+        string answer = Until(() => Ask(command, prefix), a => a.Contains(want), seconds);
         Assert.Contains(want, answer);
         return answer;
     }
@@ -139,18 +133,25 @@ internal sealed class GameProcess : IDisposable
         }
     }
 
-    /// <summary>Asks for the pins again until one holds want, or fails.</summary>
+    /// <summary>Asks for the pins again until done holds for them, or fails.</summary>
     public List<string> PinsUntil(Func<List<string>, bool> done, double seconds = 15)
     {
-        Stopwatch clock = Stopwatch.StartNew();
-        List<string> pins = Pins();
-        while (!done(pins) && clock.Elapsed.TotalSeconds < seconds)
-        {
-            Thread.Sleep(250);
-            pins = Pins();
-        }
+        List<string> pins = Until(Pins, done, seconds);
         Assert.True(done(pins), string.Join("\n", pins));
         return pins;
+    }
+
+    /// <summary>Asks every quarter second until done holds or the time is up; the last answer.</summary>
+    private static T Until<T>(Func<T> ask, Func<T, bool> done, double seconds)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        T answer = ask();
+        while (!done(answer) && clock.Elapsed.TotalSeconds < seconds)
+        {
+            Thread.Sleep(250);
+            answer = ask();
+        }
+        return answer;
     }
 
     public void Quit()
