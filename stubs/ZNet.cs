@@ -12,6 +12,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using UnityEngine;
 
 public class ZSocket
@@ -53,7 +54,7 @@ public class ZSocket
         {
             while (_connected && _sendQueue.Count > 0)
             {
-                int sent = _socket.Send(_sendQueue.ToArray());
+                int sent = _socket.Send(CollectionsMarshal.AsSpan(_sendQueue));
                 _sendQueue.RemoveRange(0, sent);
             }
         }
@@ -89,12 +90,12 @@ public class ZSocket
         {
             return null;
         }
-        int length = BitConverter.ToInt32(_received.GetRange(0, 4).ToArray());
+        int length = BitConverter.ToInt32(CollectionsMarshal.AsSpan(_received)[..4]);
         if (_received.Count < 4 + length)
         {
             return null;
         }
-        byte[] data = _received.GetRange(4, length).ToArray();
+        byte[] data = CollectionsMarshal.AsSpan(_received).Slice(4, length).ToArray();
         _received.RemoveRange(0, 4 + length);
         return new ZPackage(data);
     }
