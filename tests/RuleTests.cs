@@ -58,6 +58,7 @@ public class RuleTests
         {
             server.WaitFor($"Failed to load {MainFile(dir)}");
             server.WaitFor($"Loaded shared map (file v2) from {Backup(dir)}");
+            server.WaitFor($"Deleted {MainFile(dir)}.broken-20200101-000000");
             string[] broken = Directory.GetFiles(Path.GetDirectoryName(MainFile(dir)), "*.broken-*").Order().ToArray();
             Assert.Equal(2, broken.Length);
             Assert.EndsWith(".broken-20200103-000000", broken[0]);
@@ -101,6 +102,7 @@ public class RuleTests
     {
         int port = GameProcess.FreePort();
         using GameProcess server = GameProcess.Server(port);
+        server.WaitFor("No shared map saved yet");
         using FakePeer old = FakePeer.Join(port, 7);
         using FakePeer current = FakePeer.Join(port, 8);
         old.Pump(5, until: 3);
@@ -145,6 +147,7 @@ public class RuleTests
         string dir = NewWorld("[Network]\nSendInterval = 1\nMaxMessagesPerTick = 2\n");
         FakePeer.WriteMap(MainFile(dir), 2, new[] { 0, Protocol.BandPixels, 2 * Protocol.BandPixels }, FakePeer.Pin("Iron", 10, 10));
         using GameProcess server = GameProcess.Server(port, dir);
+        server.WaitFor("Loaded shared map");
         using FakePeer first = FakePeer.Join(port, 2);
         first.Pump(10, until: 6);
         using FakePeer second = FakePeer.Join(port, 3);
@@ -168,6 +171,7 @@ public class RuleTests
         Random random = new(7);
         FakePeer.WriteMap(MainFile(dir), 2, Enumerable.Range(0, 3 * Protocol.BandPixels).Where(_ => random.Next(2) == 0));
         using GameProcess server = GameProcess.Server(port, dir);
+        server.WaitFor("Loaded shared map");
         using FakePeer peer = FakePeer.Join(port, 2);
         peer.Pump(15, until: 6);
 
