@@ -417,9 +417,9 @@ internal sealed class SharedMapClient
 		// Walks all 131072 words, handing each non-zero word and its word index to
 		// Protocol.AddBits.
 		List<int> indices = new();
-		for (int band = 0; band < _layer.Length; band++)
+		for (int word = 0; word < _layer.Length; word++)
 		{
-			if (_layer[band] != 0) Protocol.AddBits(_layer[band], band, indices);
+			if (_layer[word] != 0) Protocol.AddBits(_layer[word], word, indices);
 		}
 		if (indices.Count > 0) PaintFog(indices, shown);
 	}
