@@ -121,9 +121,9 @@ internal sealed class SharedMapClient
 	/// cell of the 2048×2048 map. _scan and _scanOthers are reused buffers that the game's
 	/// BitArrays are copied into on each scan.
 	/// </summary>
-	private readonly int[] _layer = new int[131072];
-	private readonly int[] _scan = new int[131072];
-	private readonly int[] _scanOthers = new int[131072];
+	private readonly int[] _layer = new int[Protocol.Words];
+	private readonly int[] _scan = new int[Protocol.Words];
+	private readonly int[] _scanOthers = new int[Protocol.Words];
 	/// <summary>
 	/// Radius in world units for duplicate checks; 20 until the welcome supplies a value, and zero
 	/// or less turns local dedupe off.
@@ -182,9 +182,9 @@ internal sealed class SharedMapClient
 			case Stage.Waiting:
 				// 4194304 is 2048×2048, the only map size the fixed-size buffers and band
 				// arithmetic support.
-				if (ExploredRef(_minimap).Length != 4194304)
+				if (ExploredRef(_minimap).Length != Protocol.Pixels)
 				{
-					Plugin.Log.LogWarning($"Minimap size is {ExploredRef(_minimap).Length} pixels, expected {4194304}; map sharing disabled.");
+					Plugin.Log.LogWarning($"Minimap size is {ExploredRef(_minimap).Length} pixels, expected {Protocol.Pixels}; map sharing disabled.");
 					_stage = Stage.Disabled;
 					return;
 				}
@@ -192,8 +192,8 @@ internal sealed class SharedMapClient
 				_helloTime = now;
 				ZPackage hello = new ZPackage();
 				// The hello carries protocol version 2, the same value OnWelcome requires back.
-				hello.Write(2);
-				SendToServer("MELVINEXSharedMap_Hello", hello);
+				hello.Write(Protocol.Version);
+				SendToServer(Protocol.Hello, hello);
 				break;
 
 			// HelloSent before the timeout falls out of the switch; Syncing does nothing here and
@@ -239,33 +239,33 @@ internal sealed class SharedMapClient
 		if (_stage == Stage.Disabled || _stage == Stage.Waiting) return;
 		try
 		{
-			if (method == "MELVINEXSharedMap_Welcome")
+			if (method == Protocol.Welcome)
 			{
 				OnWelcome(pkg);
 			}
-			else if (method == "MELVINEXSharedMap_Band")
+			else if (method == Protocol.Band)
 			{
 				OnBand(pkg);
 			}
-			else if (method == "MELVINEXSharedMap_PinList")
+			else if (method == Protocol.PinList)
 			{
 				// The initial marker list and live ServerPins updates go through the same
 				// ApplyPinOp path.
 				foreach (PinOp op in Protocol.DecodePinOps(pkg)) ApplyPinOp(op);
 				Plugin.Log.LogInfo($"Received {_public.Count} public marker(s).");
 			}
-			else if (method == "MELVINEXSharedMap_SyncDone")
+			else if (method == Protocol.SyncDone)
 			{
 				// Live enables periodic scanning and flushing in Tick; until here the client only
 				// receives.
 				_stage = Stage.Live;
 				Plugin.Log.LogInfo($"Shared map sync complete: {_receivedPixels} shared map pixel(s) received.");
 			}
-			else if (method == "MELVINEXSharedMap_ServerExplored")
+			else if (method == Protocol.ServerExplored)
 			{
 				AddToLayer(Protocol.DecodeIndices(pkg));
 			}
-			else if (method == "MELVINEXSharedMap_ServerPins")
+			else if (method == Protocol.ServerPins)
 			{
 				foreach (PinOp op in Protocol.DecodePinOps(pkg)) ApplyPinOp(op);
 			}
@@ -282,9 +282,9 @@ internal sealed class SharedMapClient
 		// duplicate radius is optional trailing data: if the read position has reached the package
 		// end, the default of 20 is used.
 		int version = pkg.ReadInt();
-		if (version != 2)
+		if (version != Protocol.Version)
 		{
-			Plugin.Log.LogWarning($"Server runs MELVINEX SharedMap protocol v{version}, this client v{2}: map sharing disabled. Both need the same mod version.");
+			Plugin.Log.LogWarning($"Server runs MELVINEX SharedMap protocol v{version}, this client v{Protocol.Version}: map sharing disabled. Both need the same mod version.");
 			_stage = Stage.Disabled;
 			return;
 		}
@@ -297,9 +297,9 @@ internal sealed class SharedMapClient
 		_isAdmin = pkg.ReadBool();
 		_duplicateRadius = pkg.GetPos() < pkg.Size() ? pkg.ReadSingle() : 20f;
 
-		if (size != 2048)
+		if (size != Protocol.MapSize)
 		{
-			Plugin.Log.LogWarning($"Server map size {size}, expected {2048}: map sharing disabled.");
+			Plugin.Log.LogWarning($"Server map size {size}, expected {Protocol.MapSize}: map sharing disabled.");
 			_stage = Stage.Disabled;
 			return;
 		}
@@ -319,14 +319,14 @@ internal sealed class SharedMapClient
 		int band = x.ReadInt();
 		byte[] bytes = x.ReadByteArray();
 
-		if (band < 0 || band >= 32 || bytes.Length != 16384) return;
+		if (band < 0 || band >= Protocol.BandCount || bytes.Length != Protocol.BandWords * 4) return;
 		// BlockCopy reinterprets the raw bytes as ints in the machine's byte order.
-		int[] packed = new int[4096];
+		int[] packed = new int[Protocol.BandWords];
 		Buffer.BlockCopy(bytes, 0, packed, 0, bytes.Length);
 
 		// Whole band at once: the common case when joining a long-running server.
 		List<int> indices = new();
-		int offset = band * 4096;
+		int offset = band * Protocol.BandWords;
 		for (int w = 0; w < packed.Length; w++)
 		{
 			// Zero words are skipped; Protocol.AddBits receives each non-zero word with its word
@@ -369,9 +369,9 @@ internal sealed class SharedMapClient
 		int start = 0;
 		while (start < indices.Count)
 		{
-			int band = indices[start] / 131072;
+			int band = indices[start] / Protocol.BandPixels;
 			int end = start;
-			while (end < indices.Count && indices[end] / 131072 == band) end++;
+			while (end < indices.Count && indices[end] / Protocol.BandPixels == band) end++;
 
 			// Large runs read and write the whole 2048×64 block once; 300 pixels in band 2 cost
 			// one GetPixels at y 128 instead of 300 GetPixel/SetPixel pairs. GetPixels returns
@@ -379,15 +379,15 @@ internal sealed class SharedMapClient
 			// block.
 			if (end - start > BlockApplyThreshold)
 			{
-				int y = band * 64;
-				Color[] pixels = fog.GetPixels(0, y, 2048, 64);
+				int y = band * Protocol.BandRows;
+				Color[] pixels = fog.GetPixels(0, y, Protocol.MapSize, Protocol.BandRows);
 				for (int i = start; i < end; i++)
 				{
 					int index = indices[i];
-					ref Color color = ref pixels[index - band * 131072];
+					ref Color color = ref pixels[index - band * Protocol.BandPixels];
 					color.g = shown || others[index] ? 0f : 1f;
 				}
-				fog.SetPixels(0, y, 2048, 64, pixels);
+				fog.SetPixels(0, y, Protocol.MapSize, Protocol.BandRows, pixels);
 			}
 			else
 			{
@@ -395,8 +395,8 @@ internal sealed class SharedMapClient
 				{
 					int index = indices[i];
 					// Index 4097 is column 1, row 2.
-					int x = index % 2048;
-					int y = index / 2048;
+					int x = index % Protocol.MapSize;
+					int y = index / Protocol.MapSize;
 					Color color = fog.GetPixel(x, y);
 					color.g = shown || others[index] ? 0f : 1f;
 					fog.SetPixel(x, y, color);
@@ -797,7 +797,7 @@ internal sealed class SharedMapClient
 		int half = 1024;
 		int x = Utils.RoundToInt(worldPos.x / _minimap.m_pixelSize + half);
 		int y = Utils.RoundToInt(worldPos.z / _minimap.m_pixelSize + half);
-		return x >= 0 && x < 2048 && y >= 0 && y < 2048 && Protocol.IsSet(_layer, y * 2048 + x);
+		return x >= 0 && x < Protocol.MapSize && y >= 0 && y < Protocol.MapSize && Protocol.IsSet(_layer, y * Protocol.MapSize + x);
 	}
 
 	private void EnsureShowToggle()
@@ -921,13 +921,13 @@ internal sealed class SharedMapClient
 		{
 			if (_pendingPins.Count > 0)
 			{
-				SendToServer("MELVINEXSharedMap_ClientPins", Protocol.EncodePinOps(Protocol.Take(_pendingPins, 200)));
+				SendToServer(Protocol.ClientPins, Protocol.EncodePinOps(Protocol.Take(_pendingPins, Protocol.MaxPinOpsPerMessage)));
 			}
 			else if (_pendingExplored.Count > 0)
 			{
-				List<int> chunk = Protocol.Take(_pendingExplored, 16384);
+				List<int> chunk = Protocol.Take(_pendingExplored, Protocol.MaxIndicesPerMessage);
 				chunk.Sort(); // writes the server's bitmap in order
-				SendToServer("MELVINEXSharedMap_ClientExplored", Protocol.EncodeIndices(chunk));
+				SendToServer(Protocol.ClientExplored, Protocol.EncodeIndices(chunk));
 			}
 			else return;
 			budget--;
