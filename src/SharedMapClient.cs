@@ -315,9 +315,9 @@ internal sealed class SharedMapClient
 		// A band is 4096 ints (16384 bytes) covering 131072 pixels, that is 64 rows of 2048; band
 		// 3 starts at word 12288 and pixel 393216. A band outside 0 to 31 or a wrong byte count is
 		// dropped without a message.
-		ZPackage x = pkg.ReadCompressedPackage();
-		int band = x.ReadInt();
-		byte[] bytes = x.ReadByteArray();
+		ZPackage inner = pkg.ReadCompressedPackage();
+		int band = inner.ReadInt();
+		byte[] bytes = inner.ReadByteArray();
 
 		if (band < 0 || band >= Protocol.BandCount || bytes.Length != Protocol.BandWords * 4) return;
 		// BlockCopy reinterprets the raw bytes as ints in the machine's byte order.
@@ -622,8 +622,7 @@ internal sealed class SharedMapClient
 		// The name is applied only if not cancelled, the pin has no name yet, the blanked text
 		// isn't blank and the pin is still on the map; typed "<b>Iron" becomes " b Iron". The pin
 		// is replaced by a new one with the same fields, so callers must use the returned pin.
-		string raw = _typedName ?? "";
-		string typed = raw.Replace('$', ' ').Replace('<', ' ').Replace('>', ' ');
+		string typed = (_typedName ?? "").Replace('$', ' ').Replace('<', ' ').Replace('>', ' ');
 
 		if (cancelled || !string.IsNullOrEmpty(pin.m_name) || typed.Trim().Length == 0 || !PinsRef(_minimap).Contains(pin))
 			return pin;
